@@ -739,23 +739,23 @@ namespace BelteRio.API
 
             try
             {
-                // Only the ASP headers are sent. The payee, account and invoice parameters are not
-                // put into this request.
                 var client = new RestClient(eInvoiceSession.GspApiBaseUrl + "/v1.0/" + APIAction);
                 var request = new RestRequest(Method.GET);
                 request.AddHeader("Gstin", eInvSession.eInvApiLoginDetails.GSTIN);
                 request.AddHeader("aspid", eInvSession.eInvApiSetting.AspUserId);
                 request.AddHeader("password", eInvSession.eInvApiSetting.AspPassword);
+                request.AddQueryParameter("UpiId", UpiId).AddQueryParameter("PayeeName", PayeeName).AddQueryParameter("BankAc", BankAc).AddQueryParameter("Ifsc", Ifsc);
+                request.AddQueryParameter("InvNo", InvNo).AddQueryParameter("InvDt", InvDt).AddQueryParameter("InvAmt", InvAmt.ToString(System.Globalization.CultureInfo.InvariantCulture)).AddQueryParameter("QrCodeSize", QrCodeSize.ToString());
 
                 request.AddHeader("Content-Type", "application/json; charset=utf-8");
                 request.RequestFormat = DataFormat.Json;
 
-                // The response bytes are read as an image. A non-image body makes the Bitmap
-                // constructor throw, which is reported as a failure.
+                // The response bytes are read as an image. A non-image body makes Image.FromStream
+                // throw, which is reported as a failure.
                 byte[] bytes = client.DownloadData(request);
                 using (MemoryStream memImgStrm = new MemoryStream(bytes))
                 {
-                    txnResp.RespObj = new Bitmap(memImgStrm);
+                    txnResp.RespObj = new Bitmap(Image.FromStream(memImgStrm));
                 }
                 txnResp.IsSuccess = true;
                 txnResp.TxnOutcome = "Success";
