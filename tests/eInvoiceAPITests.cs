@@ -26,6 +26,7 @@ namespace BelteRio.API.Tests
 
     static class Given
     {
+        static readonly string run = DateTime.Now.ToString("HHmmss");
         static int lastDocNo;
 
         public static string InvoiceJson(string docNo)
@@ -43,7 +44,7 @@ namespace BelteRio.API.Tests
 
         public static string NextDocNo()
         {
-            return "T-" + Interlocked.Increment(ref lastDocNo);
+            return "T" + run + "-" + Interlocked.Increment(ref lastDocNo);
         }
 
         public static async Task<eInvoiceSession> SignedInSession()
@@ -60,6 +61,11 @@ namespace BelteRio.API.Tests
             return gen.RespObj;
         }
 
+        public static string QrText(Bitmap image)
+        {
+            return new BarcodeReader { Options = { PossibleFormats = new[] { BarcodeFormat.QR_CODE } } }.Decode(image).Text;
+        }
+
         public static void AssertSignedInvoice(RespPlGenIRN resp, string docNo)
         {
             Assert.Matches("^[0-9a-f]{64}$", resp.Irn);
@@ -70,7 +76,7 @@ namespace BelteRio.API.Tests
             Assert.Equal(2, resp.ExtractedSignedQrCode.ItemCnt);
             Assert.Equal("84713010", resp.ExtractedSignedQrCode.MainHsnCode);
             Assert.NotNull(resp.JwtIssuer);
-            Assert.Equal(resp.SignedQRCode, new BarcodeReader().Decode(resp.QrCodeImage).Text);
+            Assert.Equal(resp.SignedQRCode, QrText(resp.QrCodeImage));
         }
     }
 
@@ -149,11 +155,11 @@ namespace BelteRio.API.Tests
             var session = await Given.SignedInSession();
             string docNo = Given.NextDocNo();
 
-            var resp = await eInvoiceAPI.GenIRNAsync(session, Given.Invoice(docNo), 200, true);
+            var resp = await eInvoiceAPI.GenIRNAsync(session, Given.Invoice(docNo), 300, true);
 
             Assert.True(resp.IsSuccess, resp.TxnOutcome);
             Given.AssertSignedInvoice(resp.RespObj, docNo);
-            Assert.Equal(200, resp.RespObj.QrCodeImage.Width);
+            Assert.Equal(300, resp.RespObj.QrCodeImage.Width);
             Assert.Contains(docNo, File.ReadAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "ReqPlGenIRN.json")));
         }
 
@@ -359,7 +365,7 @@ namespace BelteRio.API.Tests
             var noUpi = eInvoiceAPI.DynamicB2CQrCode(session, "", "Belte Traders", "123456789012", "HDFC0000123", "B2C-78", "13/12/2026", 10, 250);
 
             Assert.True(resp.IsSuccess, resp.TxnOutcome);
-            string text = Uri.UnescapeDataString(new BarcodeReader().Decode(resp.RespObj).Text);
+            string text = Uri.UnescapeDataString(Given.QrText(resp.RespObj));
             foreach (string value in new[] { "belte@upi", "Belte Traders", "123456789012", "HDFC0000123", "B2C-77", "13/12/2026", "1180.5" })
                 Assert.Contains(value, text);
             Assert.Equal(250, resp.RespObj.Width);
