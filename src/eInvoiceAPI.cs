@@ -292,7 +292,7 @@ namespace BelteRio.API
             BarcodeWriter writer = new BarcodeWriter { Options = qrOptions, Format = BarcodeFormat.QR_CODE };
             // The image encodes the whole signed QR JWT string, not the extracted fields, so a
             // scanner receives the signed token.
-            respPlGenIRN.QrCodeImage = new Bitmap(writer.Write(respPlGenIRN.SignedQRCode));
+            respPlGenIRN.QrCodeImage = writer.Write(respPlGenIRN.SignedQRCode);
 
             return respPlGenIRN;
         }
@@ -326,12 +326,12 @@ namespace BelteRio.API
                     txnRespWithObj.TxnOutcome = strOutcome;
                     return txnRespWithObj;
                 }
-                catch
+                catch (Exception ex)
                 {
                     var txnRespWithObj = new TxnRespWithObj<RespPlCancelIRN>();
-                    // A parse failure gives an empty outcome and a null RespObj, so callers must
-                    // check IsSuccess before reading the object.
-                    txnRespWithObj.TxnOutcome = "";
+                    // A parse failure gives the exception message and a null RespObj, so callers
+                    // must check IsSuccess before reading the object.
+                    txnRespWithObj.TxnOutcome = ex.Message;
                     txnRespWithObj.IsSuccess = false;
                     return txnRespWithObj;
                 }
@@ -644,14 +644,14 @@ namespace BelteRio.API
             try
             {
                 IRestResponse response = await client.ExecuteTaskAsync(request);
-                // The HTTP status is not checked. Any body that deserializes counts as success,
-                // and an error body is returned as a VerifyRespPl.
+                // Only a 2xx answer counts as success. Otherwise the transport error, or the HTTP
+                // status and the error body, become the outcome.
                 var verifyRespPl = JsonConvert.DeserializeObject<VerifyRespPl>(response.Content);
 
                 TxnRespVerify = new TxnRespWithObj<VerifyRespPl>();
                 TxnRespVerify.RespObj = verifyRespPl;
-                TxnRespVerify.IsSuccess = true;
-                TxnRespVerify.TxnOutcome = "";
+                TxnRespVerify.IsSuccess = response.IsSuccessful;
+                TxnRespVerify.TxnOutcome = response.IsSuccessful ? "" : response.ErrorMessage ?? "HTTP " + (int)response.StatusCode + " " + response.Content;
                 return TxnRespVerify;
             }
             catch (Exception ex)
@@ -754,8 +754,9 @@ namespace BelteRio.API
                 // throw, which is reported as a failure.
                 byte[] bytes = client.DownloadData(request);
                 using (MemoryStream memImgStrm = new MemoryStream(bytes))
+                using (Image img = Image.FromStream(memImgStrm))
                 {
-                    txnResp.RespObj = new Bitmap(Image.FromStream(memImgStrm));
+                    txnResp.RespObj = new Bitmap(img);
                 }
                 txnResp.IsSuccess = true;
                 txnResp.TxnOutcome = "Success";
