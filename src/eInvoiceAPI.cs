@@ -89,8 +89,7 @@ namespace BelteRio.API
                 {
                     try
                     {
-                        RespAuthPl respPl = new RespAuthPl();
-                        respPl = JsonConvert.DeserializeObject<RespAuthPl>(response.Content);
+                        RespAuthPl respPl = JsonConvert.DeserializeObject<RespAuthPl>(response.Content);
 
                         // The server can return the unexpired token it already issued. This
                         // message is built before the expiry is overwritten, so it shows the
@@ -170,8 +169,7 @@ namespace BelteRio.API
 
                 try
                 {
-                    var respPlGenIRN = new RespPlGenIRN();
-                    respPlGenIRN = ParseIrnResp(TxnResp.RespObj, QrCodeSize);
+                    var respPlGenIRN = ParseIrnResp(TxnResp.RespObj, QrCodeSize);
                     txnRespWithObj.RespObj = respPlGenIRN;
 
                     txnRespWithObj.IsSuccess = isSuccess;
@@ -274,8 +272,7 @@ namespace BelteRio.API
             // The signed invoice is a JWT. Only its payload is read here, to extract the invoice
             // data and the issuer.
             var original = Jose.JWT.Payload(respPlGenIRN.SignedInvoice, true);
-            var extractedPayLoad = new ExtractedRespGenIRN();
-            extractedPayLoad = JsonConvert.DeserializeObject<ExtractedRespGenIRN>(original);
+            var extractedPayLoad = JsonConvert.DeserializeObject<ExtractedRespGenIRN>(original);
             // The payload's "data" member is itself a JSON string, so it is deserialized a second
             // time into the invoice type.
             respPlGenIRN.ExtractedSignedInvoiceData = JsonConvert.DeserializeObject<RespGenIRNInvData>(extractedPayLoad.data);
@@ -370,8 +367,7 @@ namespace BelteRio.API
                 var txnRespWithObj = new TxnRespWithObj<RespPlGenIRN>();
                 try
                 {
-                    RespPlGenIRN respPlGenIRN  = new RespPlGenIRN();
-                    respPlGenIRN = ParseIrnResp(TxnResp.RespObj, QrCodeSize);
+                    RespPlGenIRN respPlGenIRN = ParseIrnResp(TxnResp.RespObj, QrCodeSize);
                     txnRespWithObj.RespObj = respPlGenIRN;
                     txnRespWithObj.IsSuccess = isSuccess;
                     txnRespWithObj.TxnOutcome = strOutcome;
@@ -381,10 +377,9 @@ namespace BelteRio.API
                 {
                     txnRespWithObj.TxnOutcome = "Error while parsing Irn Responce" + ex.Message;
                     txnRespWithObj.IsSuccess = false;
-                    RespPlGenIRN respPlGenIRN = new RespPlGenIRN();
                     // The fallback exposes whatever fields the raw response holds, while the
                     // extracted data and the QR image stay unset.
-                    respPlGenIRN = JsonConvert.DeserializeObject<RespPlGenIRN>(TxnResp.RespObj);
+                    RespPlGenIRN respPlGenIRN = JsonConvert.DeserializeObject<RespPlGenIRN>(TxnResp.RespObj);
                     txnRespWithObj.RespObj = respPlGenIRN;
                 }
                 return txnRespWithObj;
@@ -565,8 +560,7 @@ namespace BelteRio.API
                 var txnRespWithObj = new TxnRespWithObj<RespPlCancelEWB >();
                 try
                 {
-                    var respPlCancelEWB = new RespPlCancelEWB();
-                    respPlCancelEWB = JsonConvert.DeserializeObject<RespPlCancelEWB>(TxnResp.RespObj);
+                    var respPlCancelEWB = JsonConvert.DeserializeObject<RespPlCancelEWB>(TxnResp.RespObj);
                     txnRespWithObj.RespObj = respPlCancelEWB;
                     txnRespWithObj.IsSuccess = isSuccess;
                     txnRespWithObj.TxnOutcome = strOutcome;
@@ -623,9 +617,6 @@ namespace BelteRio.API
             TxnRespWithObj<VerifyRespPl> TxnRespVerify = null;
             bool isSuccess = false;
 
-            string strOutcome = "Errors in Printing E-Way Bill.";
-
-            ReqPl reqPL = new ReqPl();
             // This call goes to the GSP base URL with ASP credentials in the headers, not through
             // the session's auth token.
             RestClient client = new RestClient(eInvoiceSession.GspApiBaseUrl + "/VerifySignedInvoice");
@@ -656,7 +647,6 @@ namespace BelteRio.API
             }
             catch (Exception ex)
             {
-                strOutcome = ex.Message;
                 // A fresh object is created when the failure happened before any response object
                 // existed.
                 if (TxnRespVerify == null) TxnRespVerify = new TxnRespWithObj<VerifyRespPl>();
@@ -699,8 +689,7 @@ namespace BelteRio.API
                 try
                 {
 
-                    RespPlGenIRN respPlGenEwbByIRN = new RespPlGenIRN();
-                    respPlGenEwbByIRN = ParseIrnResp(TxnResp.RespObj,QrCodeSize);
+                    RespPlGenIRN respPlGenEwbByIRN = ParseIrnResp(TxnResp.RespObj,QrCodeSize);
                     txnRespWithObj.RespObj = respPlGenEwbByIRN;
                     txnRespWithObj.IsSuccess = isSuccess;
                     txnRespWithObj.TxnOutcome = strOutcome;
