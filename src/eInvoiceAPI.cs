@@ -689,8 +689,8 @@ namespace BelteRio.API
                 try
                 {
 
-                    RespPlGenIRN respPlGenEwbByIRN = ParseIrnResp(TxnResp.RespObj,QrCodeSize);
-                    txnRespWithObj.RespObj = respPlGenEwbByIRN;
+                    RespPlGenIRN respPlGenIRN = ParseIrnResp(TxnResp.RespObj,QrCodeSize);
+                    txnRespWithObj.RespObj = respPlGenIRN;
                     txnRespWithObj.IsSuccess = isSuccess;
                     txnRespWithObj.TxnOutcome = strOutcome;
                 }
@@ -706,10 +706,10 @@ namespace BelteRio.API
             else
             {
                 var txnRespWithObj = new TxnRespWithObj<RespPlGenIRN>();
-                RespPlGenIRN respPlGenEwbByIRN = new RespPlGenIRN();
+                RespPlGenIRN respPlGenIRN = new RespPlGenIRN();
                 txnRespWithObj.IsSuccess = isSuccess;
                 txnRespWithObj.TxnOutcome = strOutcome;
-                txnRespWithObj.RespObj = respPlGenEwbByIRN;
+                txnRespWithObj.RespObj = respPlGenIRN;
                 txnRespWithObj.ErrorDetails = TxnResp.ErrorDetails;
                 txnRespWithObj.InfoDetails = TxnResp.InfoDetails;
                 return txnRespWithObj;
